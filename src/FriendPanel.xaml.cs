@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using agsXMPP;
 using agsXMPP.protocol.client;
-using agsXMPP.protocol.Base;
 using agsXMPP.protocol.iq.search;
 using agsXMPP.protocol.iq.vcard;
 using agsXMPP.protocol.x.data;

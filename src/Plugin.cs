@@ -6,7 +6,6 @@ using System.Windows.Threading;
 using System.Diagnostics;
 using agsXMPP;
 using KChat;
-using KChat.Utils;
 using plc;
 using System.Windows;
 using System.Windows.Controls;

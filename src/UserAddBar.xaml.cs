@@ -9,10 +9,8 @@ using BrarozaCommon;
 using System.ComponentModel;
 using agsXMPP.Xml.Dom;
 using agsXMPP.protocol.iq.roster;
-using agsXMPP.protocol.x.muc;
 using agsXMPP;
 using agsXMPP.protocol.client;
-using BrarozaCommon.Xmpp;
 
 namespace KChat
 {

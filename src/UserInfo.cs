@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using agsXMPP.Net;
-using agsXMPP.Collections;
 using Microsoft.Win32;
 using System.Windows.Threading;
 using System.Windows;
