@@ -65,7 +65,7 @@ namespace KChat
                 singleInstance.ellipse.Visibility = Visibility.Hidden;
                 singleInstance.mess.Visibility = Visibility.Hidden;
                 singleInstance.Light.Content = "离线";
-                Uri uri = new Uri("pack://application:,,,/KChat;component/Image/在线.png", UriKind.RelativeOrAbsolute);
+                Uri uri = new Uri("pack://application:,,,/KChat;component/Image/离线.png", UriKind.RelativeOrAbsolute);
                 singleInstance.light.Source = new System.Windows.Media.Imaging.BitmapImage(uri);
             }
 

@@ -83,7 +83,6 @@ namespace KChat
 
             ipendpoint = null;
             GetServerAddress();
-            GetIssueServer();
 
             // realip stays null when the config has no realip attribute.
             kchatConnection = new KChatConnection(realip);
@@ -104,6 +103,8 @@ namespace KChat
             issuePanel = new IssuePanel(this);
             myPanel = new MyPanel(this);
             facepanel = new FacePanel(this);
+            // KBlogManager is handed issuePanel, so the microblog server is read once it exists.
+            GetIssueServer();
 
             //请求登录
             RequestLoginIfNotLogged();
@@ -716,6 +717,7 @@ namespace KChat
             }
             BrarozaCommon.Util.Log("执行截图操作");
             CaptureImageTool.captureImageTool CiTool = new CaptureImageTool.captureImageTool();
+            CiTool.ColorTable = new KChat.KBlog.ProfessionalCaptureImageToolColorTable();
             tr = false;
             if (CiTool.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {

@@ -63,6 +63,14 @@ namespace KChat.KBlog
             scrollViewer.Tag = 0;
         }
 
+        private void btnSend_Click(object sender, RoutedEventArgs e)
+        {
+            if (sayInterface.Say(content.Text))
+            {
+                content.Text = "";
+            }
+        }
+
         public void Update1(Status statusList, bool bAdded )
         {
             if (Application.Current != null)
