@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Xml;
+using KChat.Curl;
+using Xunit;
+
+namespace KChat.Tests
+{
+    /// <summary>
+    /// The libcurl transport and the reply parsing of KBlogManager, against the microblog server.
+    /// </summary>
+    public class MicroblogTests
+    {
+        const string XmlHead = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n";
+
+        /// <summary>Performs an Easy handle set up as KBlogManager sets one up and returns the reply.</summary>
+        static string Perform(string path, string postFields, string userPwd)
+        {
+            List<byte> reply = new List<byte>();
+            Easy e = new Easy();
+            Slist headerlist = new Slist();
+            headerlist.Append("Content-Type:application/x-www-form-urlencoded");
+            headerlist.Append("charset=UTF-8");
+            e.SetOpt(CURLoption.CURLOPT_WRITEFUNCTION, new Easy.WriteFunction((buf, size, nmemb, extra) =>
+            {
+                reply.AddRange(buf);
+                return size * nmemb;
+            }));
+            e.SetOpt(CURLoption.CURLOPT_HTTPHEADER, headerlist);
+            if (postFields != null)
+            {
+                e.SetOpt(CURLoption.CURLOPT_POSTFIELDS, postFields);
+                e.SetOpt(CURLoption.CURLOPT_POST, true);
+            }
+            if (userPwd != null)
+            {
+                e.SetOpt(CURLoption.CURLOPT_USERPWD, userPwd);
+            }
+            e.SetOpt(CURLoption.CURLOPT_USERAGENT, "Mozilla 4.0 (compatible; MSIE 6.0; Win32");
+            e.SetOpt(CURLoption.CURLOPT_FOLLOWLOCATION, true);
+            e.SetOpt(CURLoption.CURLOPT_URL, Servers.KBlogUrl + path);
+            Assert.Equal(CURLcode.CURLE_OK, e.Perform());
+            e.Cleanup();
+            headerlist.FreeAll();
+            return Encoding.UTF8.GetString(reply.ToArray());
+        }
+
+        static List<Status> Parse(string reply, string xpath)
+        {
+            Assert.StartsWith(XmlHead, reply);
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(reply);
+            return Status.ParseNodeList(doc.SelectNodes(xpath));
+        }
+
+        static string UrlEncode(string text)
+        {
+            return string.Concat(Encoding.UTF8.GetBytes(text).Select(b => "%" + b.ToString("x2")));
+        }
+
+        [Fact]
+        public void Issue_PostsAndThePublicTimelineShowsIt()
+        {
+            string text = "微博 " + Guid.NewGuid();
+            string reply = Perform("statuses/update.xml", "status='" + UrlEncode(text) + "'", "alice:alice-pass");
+            Assert.StartsWith(XmlHead + "<status ", reply);
+            Assert.EndsWith("</status>\n", reply);
+            Status posted = Parse(reply, "status").Single();
+            Assert.Equal("'" + text + "'", posted.Text);
+            Assert.Equal("alice", posted.User);
+
+            string timeline = Perform("statuses/public_timeline.xml", null, null);
+            Assert.StartsWith(XmlHead + "<statuses ", timeline);
+            Status listed = Parse(timeline, "statuses/status").Single(s => s.Id == posted.Id);
+            Assert.Equal(posted.Text, listed.Text);
+            Assert.Equal("", listed.Replyid);
+        }
+
+        [Fact]
+        public void PingLun_CarriesTheRepliedId()
+        {
+            Status first = Parse(Perform("statuses/update.xml", "status='" + UrlEncode("first") + "'", "alice:alice-pass"), "status").Single();
+            string reply = Perform("statuses/update.xml",
+                "status='" + UrlEncode("评论") + "'& in_reply_to_status_id=" + first.Id, "bob:bob-pass");
+            Status comment = Parse(reply, "status").Single();
+            Assert.Equal(first.Id.ToString(), comment.Replyid);
+            Assert.NotEqual(first.Id, comment.Id);
+        }
+
+        [Fact]
+        public void HashErrorReply_ParsesToItsErrorText()
+        {
+            string reply = Perform("statuses/update.xml", "status='x'", null);
+            Assert.StartsWith(XmlHead + "<hash>", reply);
+            Status error = Parse(reply, "hash").Single();
+            Assert.Equal("Could not authenticate you.", error.Text);
+            Assert.Equal(0, error.Id);
+        }
+    }
+}
