@@ -3,6 +3,8 @@ using System.Collections.Concurrent;
 using System.Threading;
 using agsXMPP;
 using agsXMPP.protocol.client;
+using agsXMPP.protocol.iq.vcard;
+using agsXMPP.Xml.Dom;
 using Xunit;
 
 namespace KChat.Tests
@@ -83,6 +85,46 @@ namespace KChat.Tests
                 Assert.Equal("离线消息", msg.Body);
                 Assert.NotNull(msg.XDelay);
                 Assert.Equal(msg.XDelay.Stamp, UserInfo.GetTimeStamp(msg));
+            }
+        }
+
+        [Fact]
+        public void SecondLogIn_ClosesTheFirstStreamAndSignsInAgain()
+        {
+            using (Client bob = new Client("bob", "bob-pass"))
+            {
+                Assert.True(bob.Online.Wait(Wait));
+                bob.Connection.IsLogIn = true;
+                bob.Online.Reset();
+                bob.Connection.LogIn(Servers.XmppIp, Servers.XmppPort, "bob", "bob-pass");
+                Assert.True(bob.Online.Wait(Wait), "the second sign-in did not finish");
+            }
+        }
+
+        /// <summary>
+        /// MyPanel saves the profile as a vCard set with a LABEL child, and MyPanel, ChatPanel and
+        /// FriendPanel read nickname and signature back by searching the reply's InnerXml.
+        /// </summary>
+        [Fact]
+        public void VcardSet_ComesBackWithLiteralTagsInInnerXml()
+        {
+            using (Client alice = new Client("alice", "alice-pass"))
+            {
+                Assert.True(alice.Online.Wait(Wait));
+                VcardIq set = new VcardIq(IqType.set);
+                set.Vcard.Nickname = "Alice's 昵称";
+                Element label = new Element("LABEL");
+                label.Value = "个性签名";
+                set.Vcard.AddChild(label);
+                alice.Connection.IqGrabber.SendIq(set);
+
+                BlockingCollection<IQ> replies = new BlockingCollection<IQ>();
+                alice.Connection.IqGrabber.SendIq(new VcardIq(IqType.get), new IqCB((sender, iq, data) => replies.Add(iq)), null);
+                IQ reply;
+                Assert.True(replies.TryTake(out reply, Wait), "no vCard reply");
+                Assert.Contains("<NICKNAME>Alice's 昵称</NICKNAME>", reply.InnerXml);
+                Assert.Contains("<LABEL>个性签名</LABEL>", reply.InnerXml);
+                Assert.Equal(alice.Connection.MyJID, reply.To);
             }
         }
 

@@ -15,7 +15,7 @@ namespace KChat.Tests
     {
         const string XmlHead = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n";
 
-        /// <summary>Performs an Easy handle set up as KBlogManager sets one up and returns the reply.</summary>
+        /// <summary>Performs an Easy handle set up as KBlogManager.Issue and RequestPublic set one up and returns the reply.</summary>
         static string Perform(string path, string postFields, string userPwd)
         {
             List<byte> reply = new List<byte>();
@@ -33,6 +33,11 @@ namespace KChat.Tests
             {
                 e.SetOpt(CURLoption.CURLOPT_POSTFIELDS, postFields);
                 e.SetOpt(CURLoption.CURLOPT_POST, true);
+            }
+            else
+            {
+                // RequestPublic also hands over a read callback, which a GET never calls.
+                e.SetOpt(CURLoption.CURLOPT_READFUNCTION, new Easy.ReadFunction((buf, size, nmemb, extra) => size * nmemb));
             }
             if (userPwd != null)
             {

@@ -136,7 +136,7 @@ namespace agsXMPP.Xml.Dom
         void WriteContent(StringBuilder sb, string ns)
         {
             if (Value != null)
-                sb.Append(SecurityElement.Escape(Value));
+                sb.Append(Value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;"));
             foreach (Element child in children)
                 child.Write(sb, ns);
         }
