@@ -32,11 +32,11 @@ namespace KChat
         }
 
         /// <summary>
-        /// 截图已放入输入框：记下图片文件
+        /// 截图已放入输入框：记下图片文件（在 folder 中）
         /// </summary>
         public void stringfilr(string fileName, string folder)
         {
-            captureFile = Path.Combine(folder, Path.GetFileName(fileName));
+            captureFile = fileName;
         }
 
         /// <summary>

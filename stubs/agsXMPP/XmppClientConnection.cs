@@ -34,6 +34,8 @@ namespace agsXMPP
             public TcpClient Tcp = new TcpClient();
             public Stream Stream;
             public XmlReader Reader;
+            /// <summary>Signed in: from here on Send may write.</summary>
+            public volatile bool Ready;
             public volatile bool Closed;
         }
 
@@ -107,12 +109,12 @@ namespace agsXMPP
             s.Tcp.Close();
         }
 
-        /// <summary>Sends a stanza on the open stream; without one it is dropped.</summary>
+        /// <summary>Sends a stanza on the signed-in stream; without one it is dropped.</summary>
         public void Send(Element e)
         {
             lock (writeLock)
             {
-                if (session != null && session.Stream != null)
+                if (session != null && session.Ready)
                     Write(session, e.ToXml("jabber:client"));
             }
         }
@@ -163,6 +165,7 @@ namespace agsXMPP
                     start.AddChild(new Element("session") { Namespace = "urn:ietf:params:xml:ns:xmpp-session" });
                     Request(s, start);
                 }
+                s.Ready = true;
                 OnLogin?.Invoke(this);
 
                 IQ roster = new IQ { Type = IqType.get };
