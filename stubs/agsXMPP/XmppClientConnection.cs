@@ -89,12 +89,19 @@ namespace agsXMPP
         /// <summary>Ends the stream and the socket; no event is raised for it.</summary>
         public void Close()
         {
-            Session s;
+            Session s = session;
+            if (s != null)
+                Close(s);
+        }
+
+        /// <summary>Ends one stream; it stops being the current one if it was.</summary>
+        void Close(Session s)
+        {
             lock (writeLock)
             {
-                s = session;
-                session = null;
-                if (s == null)
+                if (session == s)
+                    session = null;
+                if (s.Closed)
                     return;
                 s.Closed = true;
                 try
@@ -148,7 +155,7 @@ namespace agsXMPP
                 Element answer = Next(s);
                 if (answer.TagName != "success")
                 {
-                    Close();
+                    Close(s);
                     OnAuthError?.Invoke(this, answer);
                     return;
                 }
@@ -192,7 +199,7 @@ namespace agsXMPP
             {
                 if (!s.Closed)
                 {
-                    Close();
+                    Close(s);
                     OnError?.Invoke(this, ex);
                 }
             }
