@@ -86,12 +86,12 @@ namespace KChat
         }
 
         /// <summary>
-        /// Sends a vCard get with no target. The reply is read in ShowResult and becomes user, the
-        /// own identity used when drawing sent messages and history. The jid argument is not used.
+        /// Sends a vCard get with no target. Until the reply is read in ShowResult, user, the own
+        /// identity used when drawing sent messages and history, is built from jid.
         /// </summary>
         public void searNikName(Jid jid)
         {
-           
+            if (user == null || !jid.Equals(user.Jid)) user = new UserInfo(jid);
             VcardIq vcrd = new VcardIq(IqType.get);
             connection.IqGrabber.SendIq((IQ)vcrd, new IqCB(ShowResult), null);
         }
@@ -803,8 +803,8 @@ namespace KChat
                     continue;
                 }
                 string name = "";
-                // Relies on user having been filled by ShowResult. The vCard reply is
-                // asynchronous, so user may still be null or stale when history loads.
+                // user is set by searNikName before history loads; the nickname arrives later
+                // with the vCard reply.
                 if (alllines[i].StartsWith(user.Jid.ToString()))
                 {
                     if (user.NickName == null)
@@ -865,13 +865,12 @@ namespace KChat
                         {
                             name = userInfo.NickName;
                         }
-                        // Peer-side body lines are joined with no separator, so only the 4
-                        // characters of "<@@>" are cut here. A multi-line peer body is shown as a
-                        // single run of text.
-                        sb.Append(alllines[i]);
+                        // Peer-side body lines are read as the own side's: "\n" appended and 5
+                        // characters cut.
+                        sb.Append(alllines[i]).Append("\n");
                         if (alllines[i].EndsWith("<@@>"))
                         {
-                            int num2 = sb.ToString().Length - 4;
+                            int num2 = sb.ToString().Length - 5;
                             string str5 = sb.ToString().Substring(0, num2);
                             ShowMessage(str5, 2, 2, name);
                             sb.Clear();

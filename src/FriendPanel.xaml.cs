@@ -1025,6 +1025,8 @@ namespace KChat
                 bar.UserBarCollection.Add(ob2);
             }
 
+            bar.OnlineCount = l1.Count;
+            bar.TotalCount = bar.UserBarCollection.Count;
             group = bar;
 
             return group;
@@ -1290,9 +1292,10 @@ namespace KChat
         public void DenyReq(Jid jid)
         {
             PresenceManager prm = new PresenceManager(connection);
-            // Refuses only on the server side; any pending bar stays until a roster push removes
-            // it.
+            // The server sends no roster push for a request that was only pending, so the
+            // request bar is removed here.
             prm.RefuseSubscriptionRequest(jid);
+            RemoveFromReqMeList(jid);
         }
 
         /// <summary>
@@ -1683,9 +1686,10 @@ namespace KChat
         public void ConfirmReq(Jid jid)
         {
             PresenceManager prm = new PresenceManager(connection);
-            // Sends the approval presence. The friend bar is added separately, by
-            // AddRosterTo_NewFriend.
+            // Sends the approval presence, then asks for the contact's presence in turn (方式2).
+            // The friend bar is added separately, by AddRosterTo_NewFriend.
             prm.ApproveSubscriptionRequest(jid);
+            prm.Subscribe(jid);
         }
 
         #endregion

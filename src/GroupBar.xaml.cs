@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -86,6 +87,8 @@ namespace KChat
         public void AddUserBar(UserBar userBar)
         {
             userBarCollection.Add(userBar);
+            OnlineCount = userBarCollection.Count(p => p.UserInfo.IsOnline == "0");
+            TotalCount = userBarCollection.Count;
         }
                 
 
@@ -159,6 +162,8 @@ namespace KChat
                                     // breaks at once, so the index shift from RemoveAt never
                                     // matters.
                                     userBarCollection.RemoveAt(i);
+                                    OnlineCount = userBarCollection.Count(p => p.UserInfo.IsOnline == "0");
+                                    TotalCount = userBarCollection.Count;
                                     bret = true;
                                     break;
                                 }

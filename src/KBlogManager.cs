@@ -38,6 +38,8 @@ namespace KChat
         /// tail for the next callback.
         /// </summary>
         System.Text.StringBuilder sb = new System.Text.StringBuilder();
+        // Keeps the bytes of a character that libcurl split between two chunks.
+        System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
 
         public KBlogManager(string aServerUrl, IssuePanel aIssuePanel)
         {
@@ -128,7 +130,8 @@ namespace KChat
         /// </summary>
         public int OnWriteData(byte[] buf, int size, int nmemb, object extraData)
         {
-            string str = System.Text.Encoding.UTF8.GetString(buf);
+            char[] str = new char[decoder.GetCharCount(buf, 0, buf.Length)];
+            decoder.GetChars(buf, 0, buf.Length, str, 0);
             sb.Append(str);
             // Parse is run again on the whole buffer after every chunk. A document that is not yet
             // complete stays in the buffer until its closing tag arrives.

@@ -438,8 +438,6 @@ namespace KChat
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(arr);
                 System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(ms);
 
-                ms.Close();
-
                 return bmp;
             }
             catch (Exception ex)

@@ -313,6 +313,7 @@ namespace KChat
             if (kchatConnection != null)
             {
                 kchatConnection.Close();
+                kchatConnection.IsLogIn = false;
             }
 
             if (kBlogManager != null)
@@ -500,6 +501,7 @@ namespace KChat
         /// </summary>
         void kchatConnection_OnAuthError(object sender, agsXMPP.Xml.Dom.Element e)
         {
+            kchatConnection.IsLogIn = false;
 
             if (Application.Current != null)
             {

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using KChat.Curl;
 using Xunit;
@@ -92,6 +95,34 @@ namespace KChat.Tests
             Status comment = Parse(reply, "status").Single();
             Assert.Equal(first.Id.ToString(), comment.Replyid);
             Assert.NotEqual(first.Id, comment.Id);
+        }
+
+        /// <summary>
+        /// A reply fed to KBlogManager.OnWriteData in two chunks, split inside a Chinese character.
+        /// The constructor starts a thread whose body names IssuePanel, so the manager is made
+        /// without it and its fields get the values their initialisers give.
+        /// </summary>
+        [Fact]
+        public void OnWriteData_JoinsACharacterSplitBetweenChunks()
+        {
+            KBlogManager manager = (KBlogManager)RuntimeHelpers.GetUninitializedObject(typeof(KBlogManager));
+            FieldInfo queueField = typeof(KBlogManager).GetField("msgQueue", BindingFlags.NonPublic | BindingFlags.Instance);
+            object queue = Activator.CreateInstance(queueField.FieldType);
+            queueField.SetValue(manager, queue);
+            typeof(KBlogManager).GetField("sb", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, new StringBuilder());
+            typeof(KBlogManager).GetField("decoder", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, Encoding.UTF8.GetDecoder());
+
+            string head = XmlHead + "<status xmlns:statusnet=\"http://status.net/schema/api/1/\"><id>7</id><text>";
+            byte[] reply = Encoding.UTF8.GetBytes(head + "中文微博</text></status>\n");
+            int split = Encoding.UTF8.GetByteCount(head) + 1;
+            manager.OnWriteData(reply.Take(split).ToArray(), 1, split, null);
+            manager.OnWriteData(reply.Skip(split).ToArray(), 1, reply.Length - split, null);
+
+            Task<object> dequeue = Task.Run(() => queue.GetType().GetMethod("Dequeue").Invoke(queue, null));
+            Assert.True(dequeue.Wait(5000), "nothing was queued for the panel");
+            object operation = dequeue.Result;
+            List<Status> statuses = (List<Status>)operation.GetType().GetField("statusList").GetValue(operation);
+            Assert.Equal("中文微博", statuses.Single().Text);
         }
 
         [Fact]
