@@ -11,7 +11,7 @@ fi
 dotnet build KChat.sln -m:1
 
 xmpp=$(stubs/xmpp/start.sh)
-dotnet stubs/KBlogServer/bin/Debug/net10.0/KBlogServer.dll 8089 > "$xmpp.kblog.log" 2>&1 &
+dotnet stubs/KBlogServer/bin/Debug/net10.0/KBlogServer.dll 8089 guest:GUEST_PASSWORD alice:alice-pass bob:bob-pass > "$xmpp.kblog.log" 2>&1 &
 kblog=$!
 trap 'kill $kblog 2>/dev/null; rm -f "$xmpp.kblog.log" "$xmpp.test.log"; stubs/xmpp/stop.sh "$xmpp"' EXIT
 for _ in $(seq 50); do

@@ -1,7 +1,10 @@
-// Stand-in for the desktop host program: one window that holds the KChat plug-in under its title, and a
-// sign-in window holding KChat.TempLogin. What the sign-in window takes becomes what plc.API answers.
+// Stand-in for the desktop host program: one window that holds the KChat plug-in under its title with a
+// 注销 button, and a sign-in window holding KChat.TempLogin. What the sign-in window takes becomes what
+// plc.API answers. "BrarozaHQLoader.exe TYPE ID" hands the plug-in NotifySpecific(TYPE, {.., .., ID}) once
+// the window is up: 1 adds the friend ID, 2 opens a chat with ID.
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using plc;
 
 namespace BrarozaHQLoader
@@ -12,7 +15,7 @@ namespace BrarozaHQLoader
         static Window mainWindow;
 
         [STAThread]
-        public static void Main()
+        public static void Main(string[] args)
         {
             Application app = new Application();
             app.ShutdownMode = ShutdownMode.OnMainWindowClose;
@@ -21,7 +24,15 @@ namespace BrarozaHQLoader
             PluginUC uc = plugin.GetPluginUserControl();
             mainWindow = new Window();
             mainWindow.Title = uc.WindowTitle;
-            mainWindow.Content = uc;
+            Button signOut = new Button();
+            signOut.Content = "注销";
+            signOut.HorizontalAlignment = HorizontalAlignment.Right;
+            signOut.Click += (sender, e) => API.QuitAndShowLoginWindow();
+            DockPanel.SetDock(signOut, Dock.Top);
+            DockPanel panel = new DockPanel();
+            panel.Children.Add(signOut);
+            panel.Children.Add(uc);
+            mainWindow.Content = panel;
             mainWindow.Width = 420;
             mainWindow.Height = 640;
             mainWindow.Icon = new System.Windows.Media.Imaging.BitmapImage(
@@ -41,6 +52,10 @@ namespace BrarozaHQLoader
 
             mainWindow.Show();
             SignIn();
+            if (args.Length == 2)
+            {
+                plugin.NotifySpecific(int.Parse(args[0]), new object[] { null, null, args[1] });
+            }
             app.Run(mainWindow);
         }
 
@@ -54,7 +69,7 @@ namespace BrarozaHQLoader
             API.Token = null;
         }
 
-        /// <summary>The sign-in window; closing it without signing in leaves the guest account.</summary>
+        /// <summary>The sign-in window; closing it without signing in signs the guest in.</summary>
         static void SignIn()
         {
             KChat.TempLogin login = new KChat.TempLogin();
@@ -71,6 +86,10 @@ namespace BrarozaHQLoader
                 API.Username = login.username;
                 API.Token = login.password;
                 plugin.Notify(1, new object[] { login.username, false });
+            }
+            else
+            {
+                plugin.Notify(1, new object[] { "guest", true });
             }
         }
     }

@@ -1,6 +1,7 @@
 // Stand-in for the microblog server KChat's KBlogManager talks to: a StatusNet-style XML API on
-// http://127.0.0.1:PORT/ with the statuses kept in memory. The Basic-auth user is the author; the
-// password is not checked. Every reply is the XML header line, then one <status ...>, <statuses ...>
+// http://127.0.0.1:PORT/ with the statuses kept in memory. The accounts are given on the command line
+// after the port, as USER:PASSWORD; the Basic-auth user is the author, and an unknown user or a wrong
+// password gets the same error as no user. Every reply is the XML header line, then one <status ...>, <statuses ...>
 // or <hash> element followed by a newline.
 using System;
 using System.Collections.Generic;
@@ -25,10 +26,16 @@ namespace KBlogServer
         const string Header = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n";
         const string StatusNet = " xmlns:statusnet=\"http://status.net/schema/api/1/\"";
         static readonly List<Status> statuses = new List<Status>();
+        static readonly Dictionary<string, string> accounts = new Dictionary<string, string>();
 
         static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 8089;
+            foreach (string account in args.Skip(1))
+            {
+                int colon = account.IndexOf(':');
+                accounts[account.Substring(0, colon)] = account.Substring(colon + 1);
+            }
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
@@ -147,6 +154,7 @@ namespace KBlogServer
                 + "<error>" + SecurityElement.Escape(message) + "</error></hash>";
         }
 
+        /// <summary>The Basic-auth user when that account exists and the password is its own, else null.</summary>
         static string BasicUser(HttpListenerRequest request)
         {
             string header = request.Headers["Authorization"];
@@ -154,8 +162,11 @@ namespace KBlogServer
                 return null;
             string credentials = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6)));
             int colon = credentials.IndexOf(':');
-            string user = colon < 0 ? credentials : credentials.Substring(0, colon);
-            return user.Length == 0 ? null : user;
+            if (colon < 0)
+                return null;
+            string user = credentials.Substring(0, colon);
+            string password;
+            return accounts.TryGetValue(user, out password) && password == credentials.Substring(colon + 1) ? user : null;
         }
 
         /// <summary>The url-encoded form fields; names are trimmed, as a PHP server trims them.</summary>

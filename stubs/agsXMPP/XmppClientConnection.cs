@@ -72,9 +72,13 @@ namespace agsXMPP
         public RosterManager RosterManager { get; }
         public PresenceManager PresenceManager { get; }
 
-        /// <summary>Starts connecting and signing in; the outcome arrives as OnLogin, OnAuthError or OnError.</summary>
+        /// <summary>
+        /// Closes the earlier stream, if one is still open or signing in, then starts connecting and
+        /// signing in; the outcome arrives as OnLogin, OnAuthError or OnError.
+        /// </summary>
         public void Open()
         {
+            Close();
             Session s = new Session();
             lock (writeLock)
             {

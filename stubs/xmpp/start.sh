@@ -9,7 +9,7 @@ if ! command -v prosody >/dev/null; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq prosody >&2
 fi
 dir=$(mktemp -d /tmp/kchat-xmpp.XXXXXX)
-sed "s|DATA_DIR|$dir|g" "$here/prosody.cfg.lua" > "$dir/prosody.cfg.lua"
+sed "s|DATA_DIR|$dir|g; s|MODULE_DIR|$here|g" "$here/prosody.cfg.lua" > "$dir/prosody.cfg.lua"
 prosody --config "$dir/prosody.cfg.lua" >"$dir/stdout.log" 2>&1 &
 echo $! > "$dir/server.pid"
 for _ in $(seq 50); do

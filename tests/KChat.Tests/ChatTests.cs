@@ -3,7 +3,9 @@ using System.Collections.Concurrent;
 using System.Threading;
 using agsXMPP;
 using agsXMPP.protocol.client;
+using agsXMPP.protocol.iq.search;
 using agsXMPP.protocol.iq.vcard;
+using agsXMPP.protocol.x.data;
 using agsXMPP.Xml.Dom;
 using Xunit;
 
@@ -125,6 +127,36 @@ namespace KChat.Tests
                 Assert.Contains("<NICKNAME>Alice's 昵称</NICKNAME>", reply.InnerXml);
                 Assert.Contains("<LABEL>个性签名</LABEL>", reply.InnerXml);
                 Assert.Equal(alice.Connection.MyJID, reply.To);
+            }
+        }
+
+        /// <summary>
+        /// The form FriendPanel.RequestSearch sends to search.&lt;server&gt;, and the items
+        /// FriendPanel.ShowData reads from the answer.
+        /// </summary>
+        [Fact]
+        public void UserSearch_AnswersWithTheAccountsWhoseNameHoldsTheText()
+        {
+            using (Client alice = new Client("alice", "alice-pass"))
+            {
+                Assert.True(alice.Online.Wait(Wait));
+                Data xdata = new Data(XDataFormType.submit);
+                Field f = new Field(FieldType.Text_Single);
+                f.AddValues(new string[] { "ob" });
+                f.Var = "search";
+                xdata.AddField(f);
+                SearchIq search = new SearchIq();
+                search.Query.Data = xdata;
+                search.To = new Jid("search." + alice.Connection.MyJID.Server);
+                search.Type = IqType.set;
+
+                BlockingCollection<IQ> replies = new BlockingCollection<IQ>();
+                alice.Connection.IqGrabber.SendIq(search, new IqCB((sender, iq, data) => replies.Add(iq)), null);
+                IQ reply;
+                Assert.True(replies.TryTake(out reply, Wait), "no search reply");
+                Item item = Assert.Single(((Search)reply.Query).Data.GetItems());
+                Assert.Equal("bob", item.GetField("Username").GetValue());
+                Assert.Equal(new Jid("bob", Servers.XmppIp, null), item.GetField("jid").GetValueJid());
             }
         }
 

@@ -128,7 +128,8 @@ namespace KChat.Tests
         [Fact]
         public void HashErrorReply_ParsesToItsErrorText()
         {
-            string reply = Perform("statuses/update.xml", "status='x'", null);
+            // A guest's comment: PingLun has no guest check and sends "guest" with no password.
+            string reply = Perform("statuses/update.xml", "status='x'& in_reply_to_status_id=1", "guest:");
             Assert.StartsWith(XmlHead + "<hash>", reply);
             Status error = Parse(reply, "hash").Single();
             Assert.Equal("Could not authenticate you.", error.Text);
