@@ -91,7 +91,7 @@ namespace KChat
         /// </summary>
         public void searNikName(Jid jid)
         {
-            if (user == null || !jid.Equals(user.Jid)) user = new UserInfo(jid);
+            if (user == null || user.Jid != jid) user = new UserInfo(jid);
             VcardIq vcrd = new VcardIq(IqType.get);
             connection.IqGrabber.SendIq((IQ)vcrd, new IqCB(ShowResult), null);
         }
