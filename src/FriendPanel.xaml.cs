@@ -1025,8 +1025,6 @@ namespace KChat
                 bar.UserBarCollection.Add(ob2);
             }
 
-            bar.OnlineCount = l1.Count;
-            bar.TotalCount = bar.UserBarCollection.Count;
             group = bar;
 
             return group;

@@ -82,13 +82,17 @@ namespace KChat
             groupName = aGroupName;      
             // The toggle starts unchecked, so the member list begins collapsed.
             SetFriendsPanelVisibility(); 
+            // The header counts follow the collection, so every add, removal and re-sort recounts them.
+            userBarCollection.CollectionChanged += (sender, e) =>
+            {
+                OnlineCount = userBarCollection.Count(p => p.UserInfo.IsOnline == "0");
+                TotalCount = userBarCollection.Count;
+            };
         }
 
         public void AddUserBar(UserBar userBar)
         {
             userBarCollection.Add(userBar);
-            OnlineCount = userBarCollection.Count(p => p.UserInfo.IsOnline == "0");
-            TotalCount = userBarCollection.Count;
         }
                 
 
@@ -162,8 +166,6 @@ namespace KChat
                                     // breaks at once, so the index shift from RemoveAt never
                                     // matters.
                                     userBarCollection.RemoveAt(i);
-                                    OnlineCount = userBarCollection.Count(p => p.UserInfo.IsOnline == "0");
-                                    TotalCount = userBarCollection.Count;
                                     bret = true;
                                     break;
                                 }
