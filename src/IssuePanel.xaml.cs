@@ -73,8 +73,8 @@ namespace KChat
                 return kChat.KBlogManager.Issue(content);
             }
 
-            // With no blog manager nothing is posted, yet success is still reported.
-            return true;
+            // With no blog manager nothing is posted, so the text stays in the input box.
+            return false;
         }
 
 

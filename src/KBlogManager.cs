@@ -58,8 +58,8 @@ namespace KChat
 
         public void Logout()
         {
-            // The name "guest" is the signed-out marker. Issue and Retweet check for it and send
-            // the user to the login window instead of posting.
+            // The name "guest" is the signed-out marker. Issue, Retweet and PingLun check for it and
+            // send the user to the login window instead of posting.
             username = "guest";
             password = "";
         }
@@ -292,7 +292,8 @@ namespace KChat
                     }
                 }
             }
-            else
+            // A body that is still only the start of one of the three roots waits for more data.
+            else if (!"<status ".StartsWith(content) && !"<hash>".StartsWith(content) && !"<statuses ".StartsWith(content))
             {
                 // A reply whose body starts with an unknown element is dropped completely,
                 // including any text after it.
@@ -321,17 +322,13 @@ namespace KChat
 
             Easy e = new Easy();
             Slist headerlist = new Slist();
-            headerlist.Append("Content-Type:application/x-www-form-urlencoded");
-            // This is sent as its own header line, not as part of Content-Type.
-            headerlist.Append("charset=UTF-8");
+            headerlist.Append("Content-Type:application/x-www-form-urlencoded; charset=UTF-8");
 
             Easy.WriteFunction wf = new Easy.WriteFunction(OnWriteData);
             e.SetOpt(CURLoption.CURLOPT_WRITEFUNCTION, wf);
             e.SetOpt(CURLoption.CURLOPT_HTTPHEADER, headerlist);
 
-            // The text is wrapped in single quotes after encoding, so the quotes are part of the
-            // posted value.
-            e.SetOpt(CURLoption.CURLOPT_POSTFIELDS, "status='"+urlEncode(content)+"'");
+            e.SetOpt(CURLoption.CURLOPT_POSTFIELDS, "status="+urlEncode(content));
             e.SetOpt(CURLoption.CURLOPT_USERPWD, username + ":" + password);
             e.SetOpt(CURLoption.CURLOPT_USERAGENT, "Mozilla 4.0 (compatible; MSIE 6.0; Win32");
             e.SetOpt(CURLoption.CURLOPT_FOLLOWLOCATION, true);
@@ -425,8 +422,13 @@ namespace KChat
                 return false;
             }
             int uid = status.Id;
-            // Unlike Issue, this does not check for the guest user and does not trim the text, so
-            // a message of only spaces is still posted.
+            if (username.Equals("guest"))
+            {
+                plc.API.QuitAndShowLoginWindow();
+                return false;
+            }
+            // Unlike Issue, this does not trim the text, so a message of only spaces is still
+            // posted.
             if (string.IsNullOrEmpty(content))
             {
                 return false;
@@ -434,15 +436,14 @@ namespace KChat
 
             Easy e = new Easy();
             Slist headerlist = new Slist();
-            headerlist.Append("Content-Type:application/x-www-form-urlencoded");
-            headerlist.Append("charset=UTF-8");
+            headerlist.Append("Content-Type:application/x-www-form-urlencoded; charset=UTF-8");
 
             Easy.WriteFunction wf = new Easy.WriteFunction(OnWriteData);
             e.SetOpt(CURLoption.CURLOPT_WRITEFUNCTION, wf);
             e.SetOpt(CURLoption.CURLOPT_HTTPHEADER, headerlist);
 
-            // The reply target is added as a second form field after the quoted, encoded text.
-            e.SetOpt(CURLoption.CURLOPT_POSTFIELDS, "status='"+urlEncode(content)+ "'& in_reply_to_status_id=" + uid);
+            // The reply target is added as a second form field after the encoded text.
+            e.SetOpt(CURLoption.CURLOPT_POSTFIELDS, "status="+urlEncode(content)+ "&in_reply_to_status_id=" + uid);
             e.SetOpt(CURLoption.CURLOPT_USERPWD, username + ":" + password);
             e.SetOpt(CURLoption.CURLOPT_USERAGENT, "Mozilla 4.0 (compatible; MSIE 6.0; Win32");
             e.SetOpt(CURLoption.CURLOPT_FOLLOWLOCATION, true);

@@ -332,7 +332,7 @@ namespace KChat
 
         /// <summary>
         /// Returns true when a login was started, and false when already logged in. A user named
-        /// "guest" gets the guest account, anyone else the host-supplied password.
+        /// "guest", or no user, gets the guest account, anyone else the host-supplied password.
         /// </summary>
         public bool RequestLoginIfNotLogged()
         {
@@ -341,7 +341,7 @@ namespace KChat
             if (!kchatConnection.IsLogIn)
             {
                 string username = plc.API.GetUsername();
-                if (username.Equals("guest"))
+                if (username == null || username.Equals("guest"))
                 {
                     LoginAsGuest();
                 }
@@ -677,7 +677,10 @@ namespace KChat
                 btnMe.IsEnabled = true;
                 this.contentGrid.Children.Clear();
                 this.contentGrid.Children.Add(issuePanel);
-                kBlogManager.RequestPublic();
+                if (kBlogManager != null)
+                {
+                    kBlogManager.RequestPublic();
+                }
             }
         }
 
@@ -744,7 +747,7 @@ namespace KChat
 
                 // The file name comes from the current time, so two captures in the same second
                 // use the same path.
-                string timename = localpicturepath + System.DateTime.Now.ToString("mmddHHmmss") + ".jpg";
+                string timename = localpicturepath + System.DateTime.Now.ToString("MMddHHmmss") + ".jpg";
                 // The capture goes to the clipboard and to a JPEG file in the local app-data
                 // folder. The file is what the image control loads.
                 System.Windows.Forms.Clipboard.SetImage(img);
@@ -903,6 +906,7 @@ namespace KChat
 
                 MemoryStream ms = new MemoryStream();
                 bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+                bmp.Dispose();
                 byte[] arr = new byte[ms.Length];
                 ms.Position = 0;
                 ms.Read(arr, 0, (int)ms.Length);
@@ -919,7 +923,7 @@ namespace KChat
             byte[] bt = Convert.FromBase64String(base64string);
             MemoryStream ms = new MemoryStream(bt);
             System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(ms);
-            bmp.Save("D:\\新建文件夹\\转换后.jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+            bmp.Save(Path.Combine(Path.GetTempPath(), "转换后.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
             return bmp;
         }
 
