@@ -563,7 +563,7 @@ namespace KChat
         /// Parses one message body into text, emoticon and inline-image pieces inside ric, then
         /// appends the finished bubble (textB) to the chat. The pieces are separated by '&amp;',
         /// and empty pieces from leading, trailing or doubled separators are skipped. Any exception
-        /// is only logged, and then the bubble is not added at all.
+        /// is only logged, and the bubble is added with the pieces read before it.
         /// </summary>
         void addPanel(string text, WrapPanel ric, ReText textB)
         {
@@ -602,7 +602,7 @@ namespace KChat
                                     // The file name is the code with "#(" and ")#" stripped, plus
                                     // ".png" in the Face folder under the application base. A code
                                     // with no matching file makes BitmapImage fail, and that
-                                    // aborts the whole bubble.
+                                    // ends the bubble there.
                                     System.Uri uris = new System.Uri(filth + mi.Value.Replace("#(", string.Empty).Replace(")#",
                                                             string.Empty) + ".png");
                                     Image ima = new Image();
@@ -659,13 +659,13 @@ namespace KChat
                     }
                     }
                 }
-                textB.Child = ric;
-                chatContentStackPanel.Children.Add(textB);
             }
             catch (Exception er)
             {
                 BrarozaCommon.Util.Log(er.ToString());
             }
+            textB.Child = ric;
+            chatContentStackPanel.Children.Add(textB);
         }
 
         /// <summary>
@@ -887,14 +887,20 @@ namespace KChat
         public ImageSource ChangeBitmapToImageSource(Bitmap bitmap)
         {
             // Copies the GDI+ pixels into a WPF BitmapSource through an HBITMAP. A null bitmap
-            // gives a null source.
+            // gives a null source. The source keeps its own copy, so the HBITMAP and the bitmap
+            // are released here.
             if (bitmap == null) { return null; }
             IntPtr hBitmap = bitmap.GetHbitmap();
             ImageSource wpfBitmap = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                  hBitmap, IntPtr.Zero, Int32Rect.Empty,
                  System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            DeleteObject(hBitmap);
+            bitmap.Dispose();
             return wpfBitmap;
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         //获取png图片
         public Bitmap GetImageFromBase64(string base64string)
@@ -921,7 +927,7 @@ namespace KChat
             {
                 if (userInfo.IsOnline == "0")
                 {
-                    if (userInfo.Pictu != "")
+                    if (userInfo.Pictu != "" && userInfo.Pictu != null)
                     {
                         userLogo.userImage.Source = ChangeBitmapToImageSource( GetImageFromBase64(userInfo.Pictu));
                     }
@@ -933,7 +939,7 @@ namespace KChat
                 }
                 else
                 {
-                    if (userInfo.Pictu != "")
+                    if (userInfo.Pictu != "" && userInfo.Pictu != null)
                     {
                         userLogo.userImage.Source = ChangeBitmapToImageSource(kChat.ToGray(GetImageFromBase64(userInfo.Pictu), 1));
                     }
@@ -1386,7 +1392,7 @@ namespace KChat
                 try
                 {
                     System.Windows.Forms.SaveFileDialog files = new System.Windows.Forms.SaveFileDialog();
-                    files.Filter = "JPEG 文件(*.jpg,*.jpeg)|*.jpg,*.jpeg|BMP 文件(*.bmp)|*.bmp|PNG 文件(*.png)|*.png|GIF 文件(*.gif)|*.gif";
+                    files.Filter = "JPEG 文件(*.jpg,*.jpeg)|*.jpg;*.jpeg|BMP 文件(*.bmp)|*.bmp|PNG 文件(*.png)|*.png|GIF 文件(*.gif)|*.gif";
                     files.AddExtension = true;
                     files.DefaultExt = ".jpg";
                     files.CheckFileExists = false;

@@ -26,11 +26,12 @@ namespace KChat
         }
 
         /// <summary>
-        /// This constructor never calls InitializeComponent, so PictuPanel is null. LoadFace's
-        /// catch then logs the failure.
+        /// Picked faces go to the main window's chat.
         /// </summary>
         public FacePanel()
         {
+            InitializeComponent();
+            kChat = KChatMainWnd.MainWnd;
             this.LoadFace();
         }
 

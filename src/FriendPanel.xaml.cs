@@ -797,14 +797,19 @@ namespace KChat
             }
 
             // GetHbitmap creates a GDI bitmap handle that CreateBitmapSourceFromHBitmap copies
-            // from. The handle itself is not released here.
+            // from. The copy stands alone, so the handle and the bitmap are released here.
             IntPtr hBitmap = bitmap.GetHbitmap();
             ImageSource wpfBitmap = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
             hBitmap, IntPtr.Zero, Int32Rect.Empty,
             BitmapSizeOptions.FromEmptyOptions());
+            DeleteObject(hBitmap);
+            bitmap.Dispose();
 
             return wpfBitmap;
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         //从base64解析成Bitmap
         public System.Drawing.Bitmap GetImageFromBase64(string base64string)
@@ -971,7 +976,7 @@ namespace KChat
                     ob1.toolp.Visibility = System.Windows.Visibility.Visible;
                 }
                 //头像的刷新
-                if (ob1.UserInfo.Pictu != "")
+                if (ob1.UserInfo.Pictu != "" && ob1.UserInfo.Pictu != null)
                 {
                     ob1.ima.Source = ChangeBitmapToImageSource(GetImageFromBase64(ob1.UserInfo.Pictu));
 
@@ -1011,7 +1016,7 @@ namespace KChat
                     ob2.toolp.Visibility = System.Windows.Visibility.Visible;
                 }
                 //头像的刷新
-                if (ob2.UserInfo.Pictu != "")
+                if (ob2.UserInfo.Pictu != "" && ob2.UserInfo.Pictu != null)
                 {
                     System.Drawing.Bitmap bitmap = GetImageFromBase64(ob2.UserInfo.Pictu);
                     //将头像转为灰度图。1为彩色，2为灰度
@@ -1251,14 +1256,15 @@ namespace KChat
             {
                 try
                 {
-                    // After RemoveAt the loop index still advances, so the bar that shifts into
-                    // slot i is not checked on this pass.
+                    // After RemoveAt the index steps back, so the bar that shifts into slot i is
+                    // checked too.
                     for (int i = 0; i < friendAdd.Children.Count; i++)
                     {
                         UserAddBar bar = friendAdd.Children[i] as UserAddBar;
                         if (bar != null && bar.UserInfo.Jid.Equals(item.Jid))
                         {
                             friendAdd.Children.RemoveAt(i);
+                            i--;
                         }
                     }
                 }
@@ -1773,6 +1779,7 @@ namespace KChat
                 if (bar != null && bar.UserInfo.Jid.Equals(item.Jid))
                 {
                     friendAdd.Children.RemoveAt(i);
+                    i--;
                 }
             }
         }
@@ -1828,13 +1835,14 @@ namespace KChat
                     //我-new -> unsubscribe  他-none
                     if (item.Ask == AskType.unsubscribe && item.Subscription == SubscriptionType.none)
                     {
+                        unsubscribeDict[item.Jid] = true;
                         ProcessRoster_NONE_TO(item);
                     }
                     //搜索该用户的vcard
                     SearchNiNameByJid(item);
-                    // Runs after the branch above has already read unsubscribeDict. The flag set
-                    // here therefore only affects the next push for this contact, not the current
-                    // one.
+                    // Runs after the branches above have read unsubscribeDict; only the
+                    // unsubscribe/none branch sets the flag itself before reading it. Otherwise the
+                    // flag set here affects the next push for this contact.
                     if (item.Ask == AskType.unsubscribe)
                     {
                         if (!unsubscribeDict.ContainsKey(item.Jid))

@@ -126,9 +126,9 @@ namespace KChat
                                 Tu = Tu.Remove(Tu.LastIndexOf("</BINVAL>"));
                                 Tu = Tu.Substring(8);
                                 // If decoding fails, GetImageFromBase64 returns null and so does
-                                // ChangeBitmapToImageSource, which leaves the avatar blank rather
-                                // than falling back to online.png.
-                                ima.Source = ChangeBitmapToImageSource(GetImageFromBase64(Tu));
+                                // ChangeBitmapToImageSource, and the avatar falls back to
+                                // online.png.
+                                ima.Source = ChangeBitmapToImageSource(GetImageFromBase64(Tu)) ?? new BitmapImage(new Uri("pack://application:,,,/KChat;component/Image/online.png", UriKind.RelativeOrAbsolute));
                                 ima.Stretch = Stretch.None;
                                 BrarozaCommon.Util.Log(string.Format("头像信息：{0}", Tu));
                             }
@@ -189,9 +189,15 @@ namespace KChat
             ImageSource imgSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
               gdibmpPtr, IntPtr.Zero, Int32Rect.Empty,
               System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+            // imgSource keeps its own copy, so the GDI handle and the bitmap are released here.
+            DeleteObject(gdibmpPtr);
+            bitmap.Dispose();
 
             return imgSource;
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         /// <summary> 
         /// Base64位图片转换
@@ -272,7 +278,7 @@ namespace KChat
         /// <param name="e"></param>
         private void look_Click(object sender, RoutedEventArgs e)
         {
-
+            pictureBox.Items.Clear();
             AddPhotosInFolder(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "Plugins\\KChat\\Picture");
         }
 
@@ -358,6 +364,13 @@ namespace KChat
                 VcardIq iq = new VcardIq(IqType.set);
                 iq.Vcard.Nickname = NiName.Text;
                 System.Drawing.Image img = this.Base64StringToImage(Tu);
+                // Avatar text that does not decode counts as no avatar.
+                if (img == null)
+                {
+                    MessageBox.Show("您未选择您需要的图片", "提示",
+                       System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
+                    return;
+                }
                 agsXMPP.protocol.iq.vcard.Photo pic = new Photo();
                 pic.SetImage(img, System.Drawing.Imaging.ImageFormat.Jpeg);
                 iq.Vcard.Photo = pic;
@@ -369,7 +382,7 @@ namespace KChat
                 if (LABE.Value.Length > 40)
                 {
                     MessageBox.Show("签名信息请保持在40字以内", "提示",
-                       System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Asterisk);
+                       System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
                     return;
                 }
                 iq.Vcard.AddChild(LABE);
@@ -394,7 +407,7 @@ namespace KChat
                 if (info.Length> 3000)
                 {
                     MessageBox.Show("请您选择3K以内的图片", "提示",
-                       System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Asterisk);
+                       System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
                     return;
                 }
                 else
@@ -404,6 +417,7 @@ namespace KChat
                     System.Drawing.Image img = System.Drawing.Image.FromFile(im);
                     agsXMPP.protocol.iq.vcard.Photo pic = new Photo();
                     pic.SetImage(img, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    img.Dispose();
                     iq.Vcard.Photo = pic;
 
                     Element LABE = new Element("LABEL");
@@ -411,7 +425,7 @@ namespace KChat
                     if (LABE.Value.Length > 40)
                     {
                         MessageBox.Show("签名信息请保持在40字以内", "提示",
-                           System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Asterisk);
+                           System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
 
                         return;
                     }

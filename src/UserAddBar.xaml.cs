@@ -104,9 +104,16 @@ namespace KChat
                 Int32Rect.Empty,//将从源图像创建的（内存）对象的大小被设置为源图像的原始大小
                 System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions()
                 );
+            // imageSource keeps its own copy, so the GDI handle and the bitmap are released here.
+            DeleteObject(intptr);
+            bitmap.Dispose();
 
             return imageSource;//返回类型，转换为ImageSource类型
         }
+
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public System.Drawing.Bitmap GetImageFromBase64(string base64string)
         {
             byte[] arr = Convert.FromBase64String(base64string);
@@ -252,10 +259,10 @@ namespace KChat
         }
         private void ima_MouseEnter(object sender, MouseEventArgs e)
         {
-            Window mainWindow = this.Parent as Window;
-            // The pointer position is recorded on hover so the profile card opens where the photo
-            // was entered.
-            point = e.MouseDevice.GetPosition(mainWindow);
+            // The pointer position is recorded on hover, in screen units as Left and Top take
+            // them, so the profile card opens where the photo was entered.
+            point = this.PointToScreen(e.MouseDevice.GetPosition(this));
+            point = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(point);
         }
     }
 }

@@ -215,12 +215,12 @@ namespace KChat
         }
         Point point = new Point();
         /// <summary>
-        /// Menu_Click uses this position as the card's Left and Top.
+        /// Menu_Click uses this position as the card's Left and Top, so it is kept in screen units.
         /// </summary>
         private void ima_MouseEnter(object sender, MouseEventArgs e)
         {
-              Window window =(Window)this.Parent;
-              point = e.MouseDevice.GetPosition(window);
+              point = this.PointToScreen(e.MouseDevice.GetPosition(this));
+              point = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(point);
         }
 
         /// <summary>

@@ -238,7 +238,7 @@ namespace KChat
                                 userBar.qianmin.Text = userBar.UserInfo.Note;
                                 userBar.toolp.Visibility = Visibility.Visible;
                             }
-                            if (userBar.UserInfo.Pictu != "")
+                            if (userBar.UserInfo.Pictu != "" && userBar.UserInfo.Pictu != null)
                             {
                                 userBar.ima.Source = myPanel.ChangeBitmapToImageSource(myPanel.GetImageFromBase64(userBar.UserInfo.Pictu));
                             }
@@ -273,7 +273,7 @@ namespace KChat
                                 userBar.toolp.Visibility = Visibility.Visible;
                             }
                             BrarozaCommon.Util.Log("UserBar:" + userBar.UserInfo.NickName);
-                            if (userBar.UserInfo.Pictu != "")
+                            if (userBar.UserInfo.Pictu != "" && userBar.UserInfo.Pictu != null)
                             {
 
                                 // An offline friend's own avatar is shown in grey using the simple
