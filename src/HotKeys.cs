@@ -18,8 +18,8 @@ namespace KChat
             MOD_SHIFT = 0x4
         }
 
-        public delegate void OnHotkeyEventHandeler();
-        public event OnHotkeyEventHandeler OnHotKey;
+        public delegate void OnHotkeyEventHandler();
+        public event OnHotkeyEventHandler OnHotKey;
 
         private const int WM_HOTKEY = 0x0312;
         private static int lastId = 0x3000;
@@ -60,7 +60,7 @@ namespace KChat
             return IntPtr.Zero;
         }
 
-        public void Unregist()
+        public void Unregister()
         {
             UnregisterHotKey(handle, id);
             source.RemoveHook(WndProc);

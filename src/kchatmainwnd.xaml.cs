@@ -13,7 +13,7 @@ namespace KChat
 {
     public partial class KChatMainWnd : plc.PluginUC
     {
-        private const int WM_SIZEING = 0x0214;
+        private const int WM_SIZING = 0x0214;
 
         /// <summary>
         /// Settings are read from the plug-in folder under the application base directory, so the
@@ -62,13 +62,13 @@ namespace KChat
         int blogin;
         UserInfo userInfo;
 
-        int me;
+        int messListCount;
         List<agsXMPP.protocol.client.Message> allList;
-        List<agsXMPP.protocol.client.Message> list1;
+        List<agsXMPP.protocol.client.Message> listMe;
 
         IntPtr handle;
-        bool tr = true;
-        HotKeys H;
+        bool canCapture = true;
+        HotKeys hotKeys;
         /// <summary>
         /// Order matters here. The server address is read before the connection is built, because
         /// realip is passed to it. The panels are created before the login request, because the
@@ -619,12 +619,12 @@ namespace KChat
                 chatPanel.GetGrid(contentGrid);
 
 
-                list1 = chatPanel.getListMe();
+                listMe = chatPanel.getListMe();
                 allList = chatPanel.getMessList();
-                me = chatPanel.getmessListcont();
+                messListCount = chatPanel.getmessListcont();
 
                 int num;
-                num = me - list1.Count;
+                num = messListCount - listMe.Count;
                 BrarozaCommon.Util.Log("kchat:btnLatest_Click:最新显示："+num);
                 if (num > 0)
                 {
@@ -699,9 +699,9 @@ namespace KChat
         public void Register()
         {
             // The hotkey is Alt+Shift+Z.
-            H = new HotKeys(this, HotKeys.KeyFlags.MOD_ALT |
+            hotKeys = new HotKeys(this, HotKeys.KeyFlags.MOD_ALT |
                 HotKeys.KeyFlags.MOD_SHIFT, System.Windows.Forms.Keys.Z);
-            H.OnHotKey += new HotKeys.OnHotkeyEventHandeler(key_OnHotKey);
+            hotKeys.OnHotKey += new HotKeys.OnHotkeyEventHandler(key_OnHotKey);
         }
 
         public void key_OnHotKey()
@@ -710,23 +710,23 @@ namespace KChat
         }
 
         /// <summary>
-        /// tr is false while the capture dialog is open. A second hotkey press then does nothing.
-        /// It is reset on both dialog outcomes.
+        /// canCapture is false while the capture dialog is open. A second hotkey press then does
+        /// nothing. It is reset on both dialog outcomes.
         /// </summary>
         public void Capture()
         {
             //防止截图卡住
-            if (!tr)
+            if (!canCapture)
             {
                 return;
             }
             BrarozaCommon.Util.Log("执行截图操作");
             CaptureImageTool.captureImageTool CiTool = new CaptureImageTool.captureImageTool();
             CiTool.ColorTable = new KChat.KBlog.ProfessionalCaptureImageToolColorTable();
-            tr = false;
+            canCapture = false;
             if (CiTool.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                tr = true;
+                canCapture = true;
                 System.Drawing.Imaging.ImageFormat Format = System.Drawing.Imaging.ImageFormat.Jpeg;
                 System.Drawing.Image img = CiTool.Image;
                 if (img == null)
@@ -774,7 +774,7 @@ namespace KChat
             }
             else
             {
-                tr = true;
+                canCapture = true;
             }
         }
 
@@ -929,7 +929,7 @@ namespace KChat
 
         private void PluginUC_Unloaded(object sender, RoutedEventArgs e)
         {
-            H.Unregist();
+            hotKeys.Unregister();
         }
 
         private void PluginUC_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
