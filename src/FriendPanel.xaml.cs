@@ -423,9 +423,9 @@ namespace KChat
 
 
 
-        public delegate void metgodDelete(UserInfo user);
+        public delegate void MethodDelegate(UserInfo user);
 
-        metgodDelete mes;
+        MethodDelegate mes;
 
         #region 查询好友的姓名
 
@@ -459,7 +459,7 @@ namespace KChat
                 if (que.Count != 0)
                 {
                     object[] aa = que.Dequeue();
-                    mes = aa[0] as metgodDelete;
+                    mes = aa[0] as MethodDelegate;
                     Jid jid = aa[1] as Jid;
                     SearchUser(jid);
                 }

@@ -160,7 +160,7 @@ namespace KChat
             {
                 singleInstance = new KChatMainWnd();
             }
-            Jid GroupID = new Jid(paramArray[2].ToString(), singleInstance.KchatConnection.Server, null);
+            Jid jid = new Jid(paramArray[2].ToString(), singleInstance.KchatConnection.Server, null);
             if (typeVal == 1)
             {
                 lock (singleInstance.ob)
@@ -168,12 +168,12 @@ namespace KChat
                     if (!singleInstance.KchatConnection.IsLogIn)
                     {
                         singleInstance.RequestLoginIfNotLogged();
-                        Object[] pars = { new KChatMainWnd.metgodDelete(addfriend), GroupID };
+                        Object[] pars = { new KChatMainWnd.MethodDelegate(addfriend), jid };
                         singleInstance.que.Enqueue(pars);
                     }
                     else
                     {
-                        addfriend(GroupID);
+                        addfriend(jid);
                     }
                 }
             }
@@ -186,12 +186,12 @@ namespace KChat
                     //是否已登录
                     if (!singleInstance.KchatConnection.IsLogIn)
                     {
-                        Object[] pars = { new FriendPanel.metgodDelete(Chatdata), GroupID };
+                        Object[] pars = { new FriendPanel.MethodDelegate(Chatdata), jid };
                         singleInstance.FriendPanel.que.Enqueue(pars);
                     }
                     else
                     {
-                        Chatdata(GroupID);
+                        Chatdata(jid);
                     }
                 }
             }

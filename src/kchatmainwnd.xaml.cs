@@ -48,7 +48,7 @@ namespace KChat
 
         public object ob = new object();
         public Queue<object[]> que = new Queue<object[]>();
-        public delegate void metgodDelete(agsXMPP.Jid jid);
+        public delegate void MethodDelegate(agsXMPP.Jid jid);
 
         static KChatMainWnd mainWnd;
         public static KChatMainWnd MainWnd
@@ -572,12 +572,12 @@ namespace KChat
                 {
                     if (this.que.Count != 0)
                     {
-                        // Each entry must hold a metgodDelete at index 0 and a Jid at index 1.
+                        // Each entry must hold a MethodDelegate at index 0 and a Jid at index 1.
                         object[] obj = this.que.Dequeue();
                         
-                        metgodDelete deg = obj[0] as metgodDelete;
+                        MethodDelegate method = obj[0] as MethodDelegate;
                         agsXMPP.Jid jid = obj[1] as agsXMPP.Jid;
-                        deg(jid);
+                        method(jid);
                     }
                     else
                     {
