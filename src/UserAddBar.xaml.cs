@@ -72,12 +72,12 @@ namespace KChat
             InitializeComponent();
             userInfo = aUserInfo;
             // The back-reference is set first because the next lines load the photo through it.
-            userInfo.UserAddrBar = this;
+            userInfo.UserAddBar = this;
             // The photo is decoded only when Pictu is non-empty. A string that is not valid Base64
             // throws FormatException out of the constructor.
             if (userInfo.Pictu!= "")
             {
-                userInfo.UserAddrBar.ima.Source = ChangeBitmapToImageSource(GetImageFromBase64(userInfo.Pictu));
+                userInfo.UserAddBar.ima.Source = ChangeBitmapToImageSource(GetImageFromBase64(userInfo.Pictu));
             }
             // This raises both IsFriend and OperationButtonString, so the button text follows
             // userInfo.IsFriend.

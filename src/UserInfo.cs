@@ -12,12 +12,12 @@ namespace KChat
     /// </summary>
     public class UserInfo
     {
-        private UserAddBar userAddrBar;
+        private UserAddBar userAddBar;
 
-        public UserAddBar UserAddrBar
+        public UserAddBar UserAddBar
         {
-            get { return userAddrBar; }
-            set { userAddrBar = value; }
+            get { return userAddBar; }
+            set { userAddBar = value; }
         }
 
         private bool isFriend;
@@ -31,9 +31,9 @@ namespace KChat
             set
             {
                 isFriend = value;
-                // Setting the property also notifies the address bar if one is attached; the
-                // constructor sets the field directly, so no notification is sent there.
-                if (null != userAddrBar) { userAddrBar.OnPropertyChanged("IsFriend"); }
+                // Setting the property also notifies the search result bar if one is attached;
+                // the constructor sets the field directly, so no notification is sent there.
+                if (null != userAddBar) { userAddBar.OnPropertyChanged("IsFriend"); }
 
             }
         }
@@ -142,7 +142,7 @@ namespace KChat
         {
             jid = aJid;
             userLogo = null;
-            userAddrBar = null;
+            userAddBar = null;
             isFriend = false;
         }
 
