@@ -52,7 +52,7 @@ namespace KChat
          List<Message> messageList = new List<Message>();
          List<Message> ListMe = new List<Message>();
          UserInfo user;
-         string  filth = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"Plugins\KChat\Face\";
+         string  faceFolder = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + @"Plugins\KChat\Face\";
          private StringBuilder sb1 = new StringBuilder();
          private string FilePath = "";
          private string MessageFilePath;
@@ -603,7 +603,7 @@ namespace KChat
                                     // ".png" in the Face folder under the application base. A code
                                     // with no matching file makes BitmapImage fail, and that
                                     // ends the bubble there.
-                                    System.Uri uris = new System.Uri(filth + mi.Value.Replace("#(", string.Empty).Replace(")#",
+                                    System.Uri uris = new System.Uri(faceFolder + mi.Value.Replace("#(", string.Empty).Replace(")#",
                                                             string.Empty) + ".png");
                                     Image ima = new Image();
                                     var image = new BitmapImage(uris);

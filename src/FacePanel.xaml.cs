@@ -11,7 +11,7 @@ namespace KChat
 {
     public partial class FacePanel : UserControl
     {
-        private string filth = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "Plugins\\KChat\\Face\\";
+        private string faceFolder = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "Plugins\\KChat\\Face\\";
 
         private  KChatMainWnd kChat;
         private int i;
@@ -90,7 +90,7 @@ namespace KChat
                             break;
                         image[j, h] = new Image();
                         image[j, h].Height = image[j, h].Width = 24;
-                        Uri uri = new Uri(filth + a + ".png");
+                        Uri uri = new Uri(faceFolder + a + ".png");
                         image[j, h].Source = new BitmapImage(uri);
                         // The tag "#(n)#" is the face code. The click handler strips it back to n
                         // to find n.png.
@@ -120,7 +120,7 @@ namespace KChat
         {
             Util.Log("选择需要发送的表情");
             Image image = sender as Image;
-            Uri uri = new Uri(filth + image.Tag.ToString().Replace("#(", string.Empty).Replace(")#", string.Empty) + ".png");
+            Uri uri = new Uri(faceFolder + image.Tag.ToString().Replace("#(", string.Empty).Replace(")#", string.Empty) + ".png");
             Image im = new Image();
             BitmapImage bitImage = new BitmapImage(uri);
             im.Width = bitImage.Width;

@@ -34,7 +34,7 @@ namespace KChat
         /// <summary>
         /// 截图已放入输入框：记下图片文件（在 folder 中）
         /// </summary>
-        public void stringfilr(string fileName, string folder)
+        public void SetCaptureFile(string fileName, string folder)
         {
             captureFile = fileName;
         }
@@ -42,7 +42,7 @@ namespace KChat
         /// <summary>
         /// 截图所属的聊天对象（可为空）
         /// </summary>
-        public void GetUser(UserInfo userInfo)
+        public void SetCaptureUser(UserInfo userInfo)
         {
             captureUser = userInfo;
         }

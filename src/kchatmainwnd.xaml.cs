@@ -768,8 +768,8 @@ namespace KChat
                 // user is typing.
                 System.Windows.Documents.InlineUIContainer ic = new System.Windows.Documents.InlineUIContainer(image, chatPanel.inputPanel1.tbContent.Selection.Start);
 
-               chatPanel.inputPanel1.stringfilr(timename, localpicturepath);
-               chatPanel.inputPanel1.GetUser(userInfo);
+               chatPanel.inputPanel1.SetCaptureFile(timename, localpicturepath);
+               chatPanel.inputPanel1.SetCaptureUser(userInfo);
                  
             }
             else
