@@ -1574,7 +1574,7 @@ namespace KChat
                                 //添加“小秘”状态设置为online,并且不弹出右键
                                 userbar.ButtonName.Tag = "0";
                                 userbar.UserInfo.IsOnline = "0";
-                                userbar.contextm1enu.Visibility = Visibility.Collapsed;
+                                userbar.contextmenu.Visibility = Visibility.Collapsed;
                             }
                         }
 

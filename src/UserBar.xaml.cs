@@ -70,12 +70,12 @@ namespace KChat
                 if (type == 0)
                 {
                     this.deleteName.Visibility = Visibility.Visible;
-                    contextm1enu.Height = 60;
+                    contextmenu.Height = 60;
                 }
                 else
                 {
                     this.deleteName.Visibility = Visibility.Collapsed;
-                    contextm1enu.Height = 40;
+                    contextmenu.Height = 40;
                 }
             }
         }
@@ -100,7 +100,7 @@ namespace KChat
         {
             InitializeComponent();
             // Set after InitializeComponent because the Type setter touches deleteName and
-            // contextm1enu, which are null until then.
+            // contextmenu, which are null until then.
             Type = 0;
         }
 
