@@ -93,7 +93,7 @@ namespace KChat
         {
             if (user == null || user.Jid != jid) user = new UserInfo(jid);
             VcardIq vcrd = new VcardIq(IqType.get);
-            connection.IqGrabber.SendIq((IQ)vcrd, new IqCB(ShowResult), null);
+            connection.IqGrabber.SendIq(vcrd, new IqCB(ShowResult), null);
         }
 
         /// <summary>
@@ -104,28 +104,28 @@ namespace KChat
         /// </summary>
         private void ShowResult(object sender, IQ iq, object data) {
         
-            string jobInfo = ((iq)).InnerXml;
-            BrarozaCommon.Util.Log("双击头像聊天时获取本人信息： "+jobInfo);
+            string xml = iq.InnerXml;
+            BrarozaCommon.Util.Log("双击头像聊天时获取本人信息： "+xml);
                 try
                 {
-                    string nickname = "";
-                    string nName = "未知昵称";
-                    if (jobInfo.LastIndexOf("</NICKNAME>") != -1)
+                    string name = "";
+                    string nickname = "未知昵称";
+                    if (xml.LastIndexOf("</NICKNAME>") != -1)
                     {
-                        nickname = jobInfo.Remove(jobInfo.LastIndexOf("</NICKNAME>"));
+                        name = xml.Remove(xml.LastIndexOf("</NICKNAME>"));
                     }
-                    if (jobInfo.LastIndexOf("<NICKNAME>") != -1)
+                    if (xml.LastIndexOf("<NICKNAME>") != -1)
                     {
-                        nName = nickname.Substring(jobInfo.LastIndexOf("<NICKNAME>"), nickname.Length - jobInfo.LastIndexOf("<NICKNAME>")).Remove(0, 10);
+                        nickname = name.Substring(xml.LastIndexOf("<NICKNAME>"), name.Length - xml.LastIndexOf("<NICKNAME>")).Remove(0, 10);
                     }
                     // user is keyed to iq.To, the address the reply was sent to, which is this
                     // account.
                     user = new UserInfo(iq.To);
-                    user.NickName =nName;
+                    user.NickName =nickname;
                 }
                 catch (Exception e)
                 {
-                    BrarozaCommon.Util.Log("双击头像聊天时获取本人信息时报错: "+e.ToString()+ ": "+jobInfo);
+                    BrarozaCommon.Util.Log("双击头像聊天时获取本人信息时报错: "+e.ToString()+ ": "+xml);
                 }
         }
 

@@ -332,21 +332,21 @@ namespace KChat
         private void ShowResult(object sender, IQ iq, object data)
         {
             string s1;
-            string st = ((agsXMPP.Xml.Dom.Element)iq).InnerXml;
-            Util.Log("当搜索到用户的时候，显示这些用户的信息  :" + st);
-            string yu = "";
-            if (st.LastIndexOf("</NICKNAME>") != -1)
+            string xml = iq.InnerXml;
+            Util.Log("当搜索到用户的时候，显示这些用户的信息  :" + xml);
+            string name = "";
+            if (xml.LastIndexOf("</NICKNAME>") != -1)
             {
-                yu = st.Remove(st.LastIndexOf("</NICKNAME>"));
+                name = xml.Remove(xml.LastIndexOf("</NICKNAME>"));
             }
             // Used when the vCard has no NICKNAME element.
             string nickname = "未知昵称";
-            if (st.LastIndexOf("<NICKNAME>") != -1)
+            if (xml.LastIndexOf("<NICKNAME>") != -1)
             {
-                // Worked example: with InnerXml "<vCard><NICKNAME>Tom</NICKNAME></vCard>", yu
+                // Worked example: with InnerXml "<vCard><NICKNAME>Tom</NICKNAME></vCard>", name
                 // keeps everything before "</NICKNAME>", the substring starts at "<NICKNAME>", and
                 // Remove(0, 10) drops that 10-character tag, leaving "Tom".
-                nickname = yu.Substring(st.LastIndexOf("<NICKNAME>"), yu.Length - st.LastIndexOf("<NICKNAME>")).Remove(0, 10);
+                nickname = name.Substring(xml.LastIndexOf("<NICKNAME>"), name.Length - xml.LastIndexOf("<NICKNAME>")).Remove(0, 10);
             }
 
             UserInfo us = (UserInfo)data;
@@ -354,9 +354,9 @@ namespace KChat
             us.NickName = nickname;
             try
             {
-                if (st.LastIndexOf("<BINVAL>") != -1)
+                if (xml.LastIndexOf("<BINVAL>") != -1)
                 {
-                    s1 = st.Substring(st.LastIndexOf("<BINVAL>"));
+                    s1 = xml.Substring(xml.LastIndexOf("<BINVAL>"));
                     // "<BINVAL>" is 8 characters, so Substring(8) strips the tag after the text is
                     // cut at the closing tag. A missing "</BINVAL>" makes Remove throw, and the
                     // catch then falls back to an empty picture.
@@ -375,9 +375,9 @@ namespace KChat
             }
 
             string note = "";
-            if (st.LastIndexOf("<LABEL>") != -1)
+            if (xml.LastIndexOf("<LABEL>") != -1)
             {
-                note = st.Substring(st.LastIndexOf("<LABEL>"));
+                note = xml.Substring(xml.LastIndexOf("<LABEL>"));
                 // "<LABEL>" is 7 characters, so Substring(7) leaves only the label text. Only the
                 // last LABEL element in the reply is read.
                 note = note.Remove(note.LastIndexOf("</LABEL>")).Substring(7);
@@ -501,27 +501,26 @@ namespace KChat
             if (Application.Current != null)
                 Application.Current.Dispatcher.Invoke((System.Action)(() =>
                 {
-                    string yu = ((agsXMPP.Xml.Dom.Element)iq).InnerXml;
+                    string xml = iq.InnerXml;
                     string name = "";
-                    string id = yu;
-                    if (id.LastIndexOf("</NICKNAME>") != -1)
+                    if (xml.LastIndexOf("</NICKNAME>") != -1)
                     {
-                        name = id.Remove(id.LastIndexOf("</NICKNAME>"));
+                        name = xml.Remove(xml.LastIndexOf("</NICKNAME>"));
                     }
                     string nickname = "未知昵称";
-                    if (id.LastIndexOf("<NICKNAME>") != -1)
+                    if (xml.LastIndexOf("<NICKNAME>") != -1)
                     {
                         // The start index comes from the full text but is applied to the shortened
-                        // name string. This works because name is a prefix of id and the opening
+                        // name string. This works because name is a prefix of xml and the opening
                         // tag comes before the closing tag.
-                        nickname = name.Substring(id.LastIndexOf("<NICKNAME>"), name.Length - id.LastIndexOf("<NICKNAME>")).Remove(0, 10);
+                        nickname = name.Substring(xml.LastIndexOf("<NICKNAME>"), name.Length - xml.LastIndexOf("<NICKNAME>")).Remove(0, 10);
                     }
 
                     try
                     {
-                        if (id.LastIndexOf("<BINVAL>") != -1)
+                        if (xml.LastIndexOf("<BINVAL>") != -1)
                         {
-                            string pic = id.Substring(id.LastIndexOf("<BINVAL>"));
+                            string pic = xml.Substring(xml.LastIndexOf("<BINVAL>"));
                             // Cuts from the last "<BINVAL>" to its closing tag, then drops the
                             // 8-character opening tag. The result is the base64 photo text.
                             pic = pic.Remove(pic.LastIndexOf("</BINVAL>")).Substring(8);
@@ -541,9 +540,9 @@ namespace KChat
                     }
 
                     string note = "";
-                    if (id.LastIndexOf("<LABEL>") != -1)
+                    if (xml.LastIndexOf("<LABEL>") != -1)
                     {
-                        note = id.Substring(id.LastIndexOf("<LABEL>"));
+                        note = xml.Substring(xml.LastIndexOf("<LABEL>"));
                         note = note.Remove(note.LastIndexOf("</LABEL>")).Substring(7);
                     }
 
@@ -636,27 +635,26 @@ namespace KChat
                 {
                     try
                     {
-                        string yu = ((agsXMPP.Xml.Dom.Element)iq).InnerXml;
+                        string xml = iq.InnerXml;
                         string name = "";
-                        string id = yu;
-                        if (id.LastIndexOf("</NICKNAME>") != -1)
+                        if (xml.LastIndexOf("</NICKNAME>") != -1)
                         {
-                            name = id.Remove(id.LastIndexOf("</NICKNAME>"));
+                            name = xml.Remove(xml.LastIndexOf("</NICKNAME>"));
                         }
                         string nickname = "未知昵称";
-                        if (id.LastIndexOf("<NICKNAME>") != -1)
+                        if (xml.LastIndexOf("<NICKNAME>") != -1)
                         {
                             // Same prefix rule as the nickname parse in ShowResult: the index
-                            // taken from id is valid in name because name is id cut at the closing
-                            // tag. Remove(0, 10) drops "<NICKNAME>".
-                            nickname = name.Substring(id.LastIndexOf("<NICKNAME>"), name.Length - id.LastIndexOf("<NICKNAME>")).Remove(0, 10);
+                            // taken from xml is valid in name because name is xml cut at the
+                            // closing tag. Remove(0, 10) drops "<NICKNAME>".
+                            nickname = name.Substring(xml.LastIndexOf("<NICKNAME>"), name.Length - xml.LastIndexOf("<NICKNAME>")).Remove(0, 10);
                         }
 
                         try
                         {
-                            if (id.LastIndexOf("<BINVAL>") != -1)
+                            if (xml.LastIndexOf("<BINVAL>") != -1)
                             {
-                                string pic = id.Substring(id.LastIndexOf("<BINVAL>"));
+                                string pic = xml.Substring(xml.LastIndexOf("<BINVAL>"));
                                 // Keeps only the base64 text between the last BINVAL tags. If the
                                 // closing tag is missing, the inner catch resets the picture to
                                 // empty instead of failing the whole update.
@@ -674,9 +672,9 @@ namespace KChat
                             TuPian = "";
                         }
                         string note = "";
-                        if (id.LastIndexOf("<LABEL>") != -1)
+                        if (xml.LastIndexOf("<LABEL>") != -1)
                         {
-                            note = id.Substring(id.LastIndexOf("<LABEL>"));
+                            note = xml.Substring(xml.LastIndexOf("<LABEL>"));
                             note = note.Remove(note.LastIndexOf("</LABEL>")).Substring(7);
                         }
                         Util.Log("昵称搜寻 iq.from=" + iq.From + " nick=" + nickname);
