@@ -729,18 +729,18 @@ namespace KChat
             // The badge shows the total unread count minus this peer's local offline messages. For
             // example, 7 unread with 3 from this peer leaves 4. The peer's count is then zeroed so
             // reopening does not subtract again.
-            int bool2 = messageListCoun - userInfo.localOffLineMessagesCount;//随着离线消息数右下角提示数减少
-                    if (bool2> 0)
+            int unreadCount = messageListCoun - userInfo.localOffLineMessagesCount;//随着离线消息数右下角提示数减少
+                    if (unreadCount> 0)
                     {
                         visible();
-                        kChat.mess.Content = string.Format("{0}",bool2.ToString());
+                        kChat.mess.Content = string.Format("{0}",unreadCount.ToString());
                     }
                     else
                     {
                         hidden();
                         kChat.mess.Content = "";
                     }
-                    this.messageListCoun = bool2;
+                    this.messageListCoun = unreadCount;
                     BrarozaCommon.Util.Log("messageListCoun:" + messageListCoun);
                     userInfo.localOffLineMessagesCount = 0;
             string str1 = "您好，欢迎光临！请回复以下数字查看相关内容：\n1 “示例系统”介绍 \n2 “甲公司”介绍 \n3 “乙公司”介绍 \n4 “丙公司”介绍 \n5 “丁公司”介绍 \n 回复其他内容，转人工服务。";
@@ -986,21 +986,21 @@ namespace KChat
             }
             return newUserLogo;
         }
-        private bool t = false;
-        public bool T
+        private bool skipLogoClick = false;
+        public bool SkipLogoClick
         {
-            get { return t; }
-            set { t = value; }
+            get { return skipLogoClick; }
+            set { skipLogoClick = value; }
         }
         /// <summary>
-        /// When T is set, one click is swallowed and T is cleared. This lets other code cancel the
-        /// next logo click.
+        /// When SkipLogoClick is set, one click is swallowed and SkipLogoClick is cleared. This
+        /// lets other code cancel the next logo click.
         /// </summary>
         private void userLogo_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (T) 
+            if (SkipLogoClick) 
             { 
-                T = false; 
+                SkipLogoClick = false; 
                 return; 
             }
             UserLogo userLogo = sender as UserLogo;
@@ -1357,21 +1357,20 @@ namespace KChat
         /// </summary>
         private void MasterImage_MouseRightButtonDown(Object sender, MouseButtonEventArgs e)
         {
-            Image _vipimage = null;
-            _vipimage = sender as Image;
+            Image image = sender as Image;
             ContextMenu contextMenu = new ContextMenu();
             MenuItem paste = new MenuItem();
             paste.Click += new RoutedEventHandler(PasteOrSave);
             paste.Header = "复制";
-            paste.Tag = _vipimage;
+            paste.Tag = image;
             contextMenu.Items.Add(paste);
 
             paste = new MenuItem();
             paste.Click += new RoutedEventHandler(PasteOrSave);
             paste.Header = "保存";
-            paste.Tag = _vipimage;
+            paste.Tag = image;
             contextMenu.Items.Add(paste);
-            _vipimage.ContextMenu = contextMenu;
+            image.ContextMenu = contextMenu;
         }
 
         /// <summary>
