@@ -48,7 +48,7 @@ namespace KChat
             this.serverUrl = aServerUrl;
             // Global libcurl setup must run before any Easy handle is created, so it sits ahead of
             // starting the worker thread.
-            KChat.Curl.Curl.GlobalInit(3);
+            KChat.Curl.Curl.GlobalInit(KChat.Curl.Curl.CURL_GLOBAL_ALL);
 
             messageThread = new System.Threading.Thread(new System.Threading.ThreadStart(ThreadProc));
             // A background thread lets the process exit while the thread is blocked in Dequeue.
@@ -75,7 +75,7 @@ namespace KChat
             while (true)
             {
                 Util.Log("开始调用出队函数");
-                object o = (object)msgQueue.Dequeue();
+                object o = msgQueue.Dequeue();
                 Util.Log("有对象出队了 o ="+o.ToString());
                 if (o is Easy)
                 {
@@ -147,7 +147,6 @@ namespace KChat
         /// </summary>
         public int OnReadData(byte[] buf, int size, int nmemb, object extraData)
         {
-            string message = System.Text.Encoding.UTF8.GetString(buf);
             // Reports the full buffer length as used and changes nothing in the buffer.
             return size * nmemb;
         }
@@ -272,7 +271,7 @@ namespace KChat
                         Util.Log("XML Content=======================================");
                         Util.Log(xmlbuf);
 
-                        xmldoc.LoadXml(xmlhead + s);
+                        xmldoc.LoadXml(xmlbuf);
                         // Only status elements directly under the root statuses element are used.
                         XmlNodeList statusList = xmldoc.SelectNodes("statuses/status");
 

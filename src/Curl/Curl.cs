@@ -8,7 +8,7 @@ namespace KChat.Curl
         /// <summary>
         /// CURL_GLOBAL_ALL: SSL and the Win32 socket library.
         /// </summary>
-        private const int CURL_GLOBAL_ALL = 3;
+        public const int CURL_GLOBAL_ALL = 3;
         private static bool initialized = false;
         private static readonly object initLock = new object();
 
