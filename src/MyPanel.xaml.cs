@@ -294,7 +294,7 @@ namespace KChat
             // Uses the embedded thumbnail when the file has one and only otherwise decodes the
             // whole image.
             if (decoder.Frames[0].Thumbnail != null)
-                imag.Source = decoder.Frames[0].Thumbnail as ImageSource;
+                imag.Source = decoder.Frames[0].Thumbnail;
             else
                 imag.Source = new BitmapImage(u);
             imag.Stretch = Stretch.None;
@@ -327,7 +327,7 @@ namespace KChat
                         Uri u = new Uri(filename);
                         BitmapDecoder decoder = BitmapDecoder.Create(u, BitmapCreateOptions.DelayCreation, BitmapCacheOption.Default);
                         if (decoder.Frames[0].Thumbnail != null)
-                            im.Source = decoder.Frames[0].Thumbnail as ImageSource;
+                            im.Source = decoder.Frames[0].Thumbnail;
                         else
                             im.Source = new BitmapImage(u);
                         li.Content = im;
@@ -375,17 +375,17 @@ namespace KChat
                 pic.SetImage(img, System.Drawing.Imaging.ImageFormat.Jpeg);
                 iq.Vcard.Photo = pic;
 
-                Element LABE = new Element("LABEL");
-                LABE.Value = Notess1.Text.Trim();
+                Element label = new Element("LABEL");
+                label.Value = Notess1.Text.Trim();
                 // The signature is limited to 40 characters after trimming. The check runs before
                 // SendIq, so an over-long signature sends nothing.
-                if (LABE.Value.Length > 40)
+                if (label.Value.Length > 40)
                 {
                     MessageBox.Show("签名信息请保持在40字以内", "提示",
                        System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
                     return;
                 }
-                iq.Vcard.AddChild(LABE);
+                iq.Vcard.AddChild(label);
 
                 connection.IqGrabber.SendIq(iq);
 
@@ -420,16 +420,16 @@ namespace KChat
                     img.Dispose();
                     iq.Vcard.Photo = pic;
 
-                    Element LABE = new Element("LABEL");
-                    LABE.Value = Notess1.Text.Trim();
-                    if (LABE.Value.Length > 40)
+                    Element label = new Element("LABEL");
+                    label.Value = Notess1.Text.Trim();
+                    if (label.Value.Length > 40)
                     {
                         MessageBox.Show("签名信息请保持在40字以内", "提示",
                            System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
 
                         return;
                     }
-                    iq.Vcard.AddChild(LABE);
+                    iq.Vcard.AddChild(label);
 
                     connection.IqGrabber.SendIq(iq);
 
@@ -444,11 +444,11 @@ namespace KChat
         }
 
 
-        private System.Drawing.Bitmap Base64StringToImage(string txtFileName)
+        private System.Drawing.Bitmap Base64StringToImage(string base64string)
         {
             try
             {
-                byte[] arr = Convert.FromBase64String(txtFileName);
+                byte[] arr = Convert.FromBase64String(base64string);
                 System.IO.MemoryStream ms = new System.IO.MemoryStream(arr);
                 System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(ms);
 
