@@ -71,7 +71,7 @@ namespace KChat.KBlog
             }
         }
 
-        public void Update1(Status statusList, bool bAdded )
+        public void Update1(Status aStatus, bool bAdded )
         {
             if (Application.Current != null)
             {
@@ -86,7 +86,7 @@ namespace KChat.KBlog
                         PingContentStackPanel.Children.Clear();
 
                     StatusBlock kStatus = new StatusBlock();
-                    kStatus.SetInfo1(statusList);
+                    kStatus.SetInfo1(aStatus);
                     PingContentStackPanel.Children.Insert(0, kStatus);
                 }));
             }
