@@ -14,7 +14,7 @@ namespace KChat
         private string faceFolder = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "Plugins\\KChat\\Face\\";
 
         private  KChatMainWnd kChat;
-        private int i;
+        private int statu;
 
         public FacePanel(KChatMainWnd aKChat)
         {
@@ -109,11 +109,11 @@ namespace KChat
 
         public int getstatu()
         {
-            return i;
+            return statu;
         }
         public void setstatu(int j)
         {
-            i = j;
+            statu = j;
         }
 
         private void InputPanel_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -126,19 +126,18 @@ namespace KChat
             im.Width = bitImage.Width;
             im.Height = bitImage.Height;
             im.Source = bitImage;
-            TextPointer a = kChat.chatPanel.inputPanel1.tbContent.Selection.Start;
             TextRange textRange = new TextRange(kChat.chatPanel.inputPanel1.tbContent.CaretPosition, kChat.chatPanel.inputPanel1.tbContent.Document.ContentEnd);
             // Constructing the container at the caret position inserts the face into the message
             // box. The returned object is not needed.
-            InlineUIContainer obj = new InlineUIContainer(im, textRange.Start);
+            new InlineUIContainer(im, textRange.Start);
 
             // The panel is expected to sit directly in a Window, which is hidden rather than
             // closed so it can be shown again.
-            Window A = (Window)this.Parent;
-            A.Visibility = System.Windows.Visibility.Hidden;
+            Window window = (Window)this.Parent;
+            window.Visibility = System.Windows.Visibility.Hidden;
 
             // Flags that a face was picked, read back through getstatu.
-            i = 1;
+            statu = 1;
                
         }
     }

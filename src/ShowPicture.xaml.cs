@@ -12,7 +12,7 @@ namespace KChat
     /// </summary>
     public partial class ShowPicture : UserControl
     {
-        private int i;
+        private int num;
 
         public ShowPicture(Image image)
         {
@@ -35,20 +35,20 @@ namespace KChat
         /// </summary>
         private void Picture_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            i++;
+            num++;
             System.Windows.Threading.DispatcherTimer tm = new System.Windows.Threading.DispatcherTimer();
             tm.Interval = new TimeSpan(0, 0, 0, 0, 300);
             tm.Tick += new EventHandler(
                 (object s, EventArgs e1) =>
                 {
                     tm.IsEnabled = false;
-                    i = 0;
+                    num = 0;
                 });
             tm.IsEnabled = true;
-            if (i % 2 == 0)
+            if (num % 2 == 0)
             {
                 tm.IsEnabled = false;
-                i = 0;
+                num = 0;
                 // Assumes this control is set directly as a Window's Content. With any other
                 // parent, the cast fails.
                 Window curWindow = (Window)this.Parent;
