@@ -949,17 +949,17 @@ namespace KChat
             // "0", "1" or null are never re-added and drop out of the group.
             bar.UserBarCollection.Clear();
 
-            List<UserBar> l1 = new List<UserBar>();
+            List<UserBar> onlineList = new List<UserBar>();
             // "0" means online. Online users are re-added first, sorted by nickname, so they
             // always come before everyone else.
-            l1.AddRange(list.FindAll(p => p.UserInfo.IsOnline == "0"));
+            onlineList.AddRange(list.FindAll(p => p.UserInfo.IsOnline == "0"));
 
             //如果集合里存在状态为在线的用户则先将状态为在线的用户排序。
-            var querie2 = from p in l1
+            var onlineQuery = from p in onlineList
                           orderby p.UserInfo.NickName
                           select p;
 
-            foreach (UserBar ob1 in querie2)
+            foreach (UserBar ob1 in onlineQuery)
             {
                 Util.Log("在线的用户排序：" + ob1.UserInfo.NickName);
                 //备注名的刷新
@@ -988,18 +988,18 @@ namespace KChat
             }
 
 
-            List<UserBar> l2 = new List<UserBar>();
-            l2.AddRange(list.FindAll(p => p.UserInfo.IsOnline == "1"));
+            List<UserBar> offlineList = new List<UserBar>();
+            offlineList.AddRange(list.FindAll(p => p.UserInfo.IsOnline == "1"));
 
             // A null status counts as offline, so contacts with no presence received yet are
             // greyed out.
-            l2.AddRange(list.FindAll(p => p.UserInfo.IsOnline == null));
+            offlineList.AddRange(list.FindAll(p => p.UserInfo.IsOnline == null));
 
-            var querie3 = from p in l2
+            var offlineQuery = from p in offlineList
                           orderby p.UserInfo.NickName
                           select p;
 
-            foreach (UserBar ob2 in querie3)
+            foreach (UserBar ob2 in offlineQuery)
             {
                 Util.Log("离线的用户排序：" + ob2.UserInfo.NickName);
                 //备注名的刷新
@@ -1244,7 +1244,7 @@ namespace KChat
         /// 删除搜索到的好友
         /// </summary>
         /// <param name="item"></param>
-        private void RemoveFormStackPanel(RosterItem item)
+        private void RemoveFromStackPanel(RosterItem item)
         {
             if (item == null)
             {
@@ -1440,7 +1440,7 @@ namespace KChat
                     }
                     // Once the request is sent, the contact's search result is removed from the
                     // search list.
-                    RemoveFormStackPanel(item);
+                    RemoveFromStackPanel(item);
                 }
                 catch (Exception ex)
                 {
@@ -1770,7 +1770,7 @@ namespace KChat
             {
                 return;
             }
-            // Unlike RemoveFormStackPanel, this loop takes no lockObject.
+            // Unlike RemoveFromStackPanel, this loop takes no lockObject.
             for (int i = 0; i < friendAdd.Children.Count; i++)
             {
                 UserAddBar bar = friendAdd.Children[i] as UserAddBar;

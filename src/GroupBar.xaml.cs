@@ -111,10 +111,10 @@ namespace KChat
         /// </summary>
         public UserBar ContainsUser(Jid jid)
         {
-            UserBar UserBar = null;
+            UserBar userBar = null;
             if (jid == null)
             {
-                return UserBar;
+                return userBar;
             }
             lock(lockObject)
             {
@@ -124,7 +124,7 @@ namespace KChat
                     {
                         if (cUser.UserInfo.Equals(UserManager.GetUserInfo(jid)))
                         {
-                            UserBar = cUser;
+                            userBar = cUser;
                             break;
                         }
                     }
@@ -135,7 +135,7 @@ namespace KChat
                     BrarozaCommon.Util.Log(e.StackTrace);
                 }
             }
-            return UserBar;
+            return userBar;
         }
    
         public bool RemoveUser(Jid jid)
