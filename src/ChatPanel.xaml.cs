@@ -44,7 +44,7 @@ namespace KChat
         /// </summary>
         string appdatapath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         private KChatMainWnd kChat;
-         public int messageListCoun;
+         public int messageListCount;
          int num;
          private Grid grid;
          private StringBuilder sb = new StringBuilder();
@@ -213,10 +213,10 @@ namespace KChat
         /// 获取list个数
         /// </summary>
         /// <returns></returns>
-        public int getmessListcont()
+        public int getMessListCount()
         {
-            BrarozaCommon.Util.Log(" return messageListCoun:"+messageListCoun);
-            return messageListCoun;
+            BrarozaCommon.Util.Log(" return messageListCount:"+messageListCount);
+            return messageListCount;
         }
         public List<Message> getListMe()
         {
@@ -251,18 +251,18 @@ namespace KChat
                     {
                         if (grid.Children.Contains(kChat.FriendPanel))
                         {
-                            // ListMe and messageListCoun feed the unread badge. PrivateChatTo
+                            // ListMe and messageListCount feed the unread badge. PrivateChatTo
                             // later subtracts the per-user local offline count from
-                            // messageListCoun.
+                            // messageListCount.
                             ListMe.Add(msg);
                             BrarozaCommon.Util.Log("ListMe:" + ListMe.Count);
 
-                            messageListCoun++;
-                            BrarozaCommon.Util.Log("messageListCoun:" + messageListCoun);
-                            if (messageListCoun > 0)
+                            messageListCount++;
+                            BrarozaCommon.Util.Log("messageListCount:" + messageListCount);
+                            if (messageListCount > 0)
                             {
                                 visible();
-                                kChat.mess.Content = string.Format("{0}", messageListCoun.ToString());
+                                kChat.mess.Content = string.Format("{0}", messageListCount.ToString());
                             }
                             else
                             {
@@ -287,12 +287,12 @@ namespace KChat
                         // Message from a different peer while a chat is open: it is counted,
                         // stored, and queued as an offline message on that peer. Its logo is added
                         // to the list without taking selection.
-                        messageListCoun++;
-                        BrarozaCommon.Util.Log("messageListCoun:" + messageListCoun);
-                        if (messageListCoun > 0)
+                        messageListCount++;
+                        BrarozaCommon.Util.Log("messageListCount:" + messageListCount);
+                        if (messageListCount > 0)
                         {
                             visible();
-                            kChat.mess.Content = string.Format("{0}", messageListCoun.ToString());
+                            kChat.mess.Content = string.Format("{0}", messageListCount.ToString());
                         }
                         else
                         {
@@ -313,12 +313,12 @@ namespace KChat
                 //当前聊天对象为空情况
                 BrarozaCommon.Util.Log("当前聊天对象为空");
                 // No chat is open: same handling as a message from another peer.
-                messageListCoun++;
-                BrarozaCommon.Util.Log("messageListCoun:" + messageListCoun);
-                if (messageListCoun > 0)
+                messageListCount++;
+                BrarozaCommon.Util.Log("messageListCount:" + messageListCount);
+                if (messageListCount > 0)
                 {
                     visible();
-                    kChat.mess.Content = string.Format("{0}", messageListCoun.ToString());
+                    kChat.mess.Content = string.Format("{0}", messageListCount.ToString());
                 }
                 else
                 {
@@ -729,7 +729,7 @@ namespace KChat
             // The badge shows the total unread count minus this peer's local offline messages. For
             // example, 7 unread with 3 from this peer leaves 4. The peer's count is then zeroed so
             // reopening does not subtract again.
-            int unreadCount = messageListCoun - userInfo.localOffLineMessagesCount;//随着离线消息数右下角提示数减少
+            int unreadCount = messageListCount - userInfo.localOffLineMessagesCount;//随着离线消息数右下角提示数减少
                     if (unreadCount> 0)
                     {
                         visible();
@@ -740,8 +740,8 @@ namespace KChat
                         hidden();
                         kChat.mess.Content = "";
                     }
-                    this.messageListCoun = unreadCount;
-                    BrarozaCommon.Util.Log("messageListCoun:" + messageListCoun);
+                    this.messageListCount = unreadCount;
+                    BrarozaCommon.Util.Log("messageListCount:" + messageListCount);
                     userInfo.localOffLineMessagesCount = 0;
             string str1 = "您好，欢迎光临！请回复以下数字查看相关内容：\n1 “示例系统”介绍 \n2 “甲公司”介绍 \n3 “乙公司”介绍 \n4 “丙公司”介绍 \n5 “丁公司”介绍 \n 回复其他内容，转人工服务。";
             // For the account whose user part is "1", the fixed menu text is shown as a greeting.

@@ -61,7 +61,7 @@ namespace KChat
                 singleInstance.chatPanel.Clear();
                 singleInstance.myPanel.Clear();
                 singleInstance.mess.Content = "";
-                singleInstance.chatPanel.messageListCoun = 0;
+                singleInstance.chatPanel.messageListCount = 0;
                 singleInstance.ellipse.Visibility = Visibility.Hidden;
                 singleInstance.mess.Visibility = Visibility.Hidden;
                 singleInstance.Light.Content = "离线";

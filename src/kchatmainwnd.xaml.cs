@@ -602,7 +602,7 @@ namespace KChat
 
 
         /// <summary>
-        /// Opens the recent-chats view and sets the unread badge to getmessListcont minus the
+        /// Opens the recent-chats view and sets the unread badge to getMessListCount minus the
         /// getListMe count. For example, 7 and 4 show "3". Zero or less hides the badge.
         /// </summary>
         public void btnLatest_Click(object sender, RoutedEventArgs e)
@@ -621,7 +621,7 @@ namespace KChat
 
                 listMe = chatPanel.getListMe();
                 allList = chatPanel.getMessList();
-                messListCount = chatPanel.getmessListcont();
+                messListCount = chatPanel.getMessListCount();
 
                 int num;
                 num = messListCount - listMe.Count;
@@ -766,7 +766,7 @@ namespace KChat
                 image.Stretch = System.Windows.Media.Stretch.Fill;
                 // Built at the caret of the message box, this inserts the screenshot where the
                 // user is typing.
-                System.Windows.Documents.InlineUIContainer ic = new System.Windows.Documents.InlineUIContainer(image, chatPanel.inputPanel1.tbContent.Selection.Start);
+                new System.Windows.Documents.InlineUIContainer(image, chatPanel.inputPanel1.tbContent.Selection.Start);
 
                chatPanel.inputPanel1.SetCaptureFile(timename, localpicturepath);
                chatPanel.inputPanel1.SetCaptureUser(userInfo);
